@@ -300,7 +300,7 @@ namespace Gardatra.Updater.Common
 		public LogEntry? Run(bool performSelfUpdate, bool performSelfUpdateReplace, bool performSelfUpdateCleanup, int? selfUpdateParentProcessId = null, bool autoStartAfterSelfUpdate = false, bool selfUpdateOnly = false)
 		{
 			DateTime start = DateTime.Now;
-			LogEntry logEntry = new();
+			LogEntry logEntry = new() { Level = LogLevel.Info };
 			// The logger can be shared with a self-update worker, so success is measured by errors
 			// added during this run.
 			int backupErrorCount = Logger.ErrorCount;
@@ -606,7 +606,7 @@ namespace Gardatra.Updater.Common
 			Logger.WriteDebug(caption, LocalText.DownloadRepoFile, Logger.MakeTotalPercentProperty(totalPercent));
 			try
 			{
-				HttpDownloadResult<long> response = await HttpDownloadClient.DownloadFileAsync(new Uri(repoFile.ZipName), zipFilePath);
+				HttpDownloadResult<long> response = await HttpDownloadClient.DownloadFileAsync(new Uri(repoFile.RepoUrl, repoFile.ZipName), zipFilePath);
 				if (!response.Succeeded)
 				{
 					Logger.WriteError(caption, string.Format(LocalText.DownloadFileError, response.Url, response.GetErrorDetails()), Logger.MakeHelpTopicProperty("repo-unreachable"));

@@ -105,14 +105,6 @@ public abstract class UpdateWorkerClient : UpdateWorker
             Logger.WriteInfo(LocalText.CaptionStartup, $"Threads count: {mThreadsCount}");
             Logger.WriteInfo(LocalText.CaptionStartup, $"Channel: {mChannel}");
 
-            if (mArchiveDirectory != null)
-            {
-                if (!CreateDirectoryIfNotExists(null, LocalText.CaptionStartup, mArchiveDirectory)) return false;
-            }
-            if (mArchiveLogEntryProcessor != null)
-            {
-                Logger.AddEntryProcessor(mArchiveLogEntryProcessor);
-            }
             if (mIISSitesManager != null)
             {
                 for (int i = 0; i < mIISSitesManager.IISSites.Count; i++)
@@ -129,6 +121,15 @@ public abstract class UpdateWorkerClient : UpdateWorker
                     Logger.WriteInfo(LocalText.CaptionStartup, $"WindowsService[{i}]: {windowsService}");
                 }
             }
+        }
+
+        if (mArchiveDirectory != null)
+        {
+            if (!CreateDirectoryIfNotExists(null, LocalText.CaptionStartup, mArchiveDirectory)) return false;
+        }
+        if (mArchiveLogEntryProcessor != null)
+        {
+            Logger.AddEntryProcessor(mArchiveLogEntryProcessor);
         }
 
         if (mIISSitesManager != null) mIISSitesManager.EnumerateIISSites();
@@ -187,11 +188,11 @@ public abstract class UpdateWorkerClient : UpdateWorker
                     throw new InvalidOperationException($"The update target path is outside the target directory: {relativePath}");
 
                 TestRepoFileResult testResult = TestRepoFile(targetPath, repoFile);
-                // Only these results mark a file as changed; any other result leaves it out of
-                // both the monitored set and AffectedFiles.
-                if (testResult == TestRepoFileResult.Hash || testResult == TestRepoFileResult.Size ||
-                    testResult == TestRepoFileResult.LastWrite || testResult == TestRepoFileResult.DeleteIfExists ||
-                    testResult == TestRepoFileResult.NotExists)
+                // Only the update and delete results mark a file as changed; any other result leaves
+                // it out of both the monitored set and AffectedFiles.
+                if (testResult == TestRepoFileResult.UpdateForced || testResult == TestRepoFileResult.UpdateSizeMismatch ||
+                    testResult == TestRepoFileResult.UpdateNewer || testResult == TestRepoFileResult.DeleteIfExists ||
+                    testResult == TestRepoFileResult.UpdateNotExists)
                 {
                     filesToMonitor.Add(targetPath);
                 }
@@ -232,7 +233,7 @@ public abstract class UpdateWorkerClient : UpdateWorker
         }
         catch (Exception x)
         {
-            this.Logger.WriteError(LocalText.Update, x.ToString(), this.Logger.MakeTotalPercentProperty(mTotalPercent));
+            this.Logger.WriteError(LocalText.Update, x.ToString(), Logger.MakeTotalPercentProperty(mTotalPercent));
             this.Stop();
             return false;
         }
@@ -258,13 +259,13 @@ public abstract class UpdateWorkerClient : UpdateWorker
         this.Logger.WriteDebug(
             LocalText.Update,
             "Policy=Elevate; Phase=PreFlight; Reason=IISSites; DeniedPath=" + configPath,
-            this.Logger.MakeTotalPercentProperty(mTotalPercent));
+            Logger.MakeTotalPercentProperty(mTotalPercent));
 
         this.Logger.WriteError(
             LocalText.Update,
             LocalText.IISElevationRequired + Environment.NewLine + LocalText.ElevationRequiredPaths + Environment.NewLine + configPath,
-            this.Logger.MakeTotalPercentProperty(mTotalPercent),
-            this.Logger.MakeHelpTopicProperty("elevation-required"));
+            Logger.MakeTotalPercentProperty(mTotalPercent),
+            Logger.MakeHelpTopicProperty("elevation-required"));
         return false;
     }
 
@@ -281,14 +282,14 @@ public abstract class UpdateWorkerClient : UpdateWorker
             this.Logger.WriteDebug(
                 LocalText.Update,
                 "Policy=Elevate; Phase=PreFlight; Reason=WindowsServices; DeniedPath=" + path,
-                this.Logger.MakeTotalPercentProperty(mTotalPercent));
+                Logger.MakeTotalPercentProperty(mTotalPercent));
         }
 
         this.Logger.WriteError(
             LocalText.Update,
             LocalText.WindowsServicesElevationRequired + Environment.NewLine + LocalText.ElevationRequiredPaths + Environment.NewLine + string.Join(Environment.NewLine, paths),
-            this.Logger.MakeTotalPercentProperty(mTotalPercent),
-            this.Logger.MakeHelpTopicProperty("elevation-required"));
+            Logger.MakeTotalPercentProperty(mTotalPercent),
+            Logger.MakeHelpTopicProperty("elevation-required"));
         return false;
     }
 
@@ -301,7 +302,7 @@ public abstract class UpdateWorkerClient : UpdateWorker
         }
         catch (Exception ex)
         {
-            this.Logger.WriteWarning(LocalText.Update, "Policy=Elevate; Phase=PreFlight; Result=The write access check failed. " + ex.Message, this.Logger.MakeTotalPercentProperty(mTotalPercent));
+            this.Logger.WriteWarning(LocalText.Update, "Policy=Elevate; Phase=PreFlight; Result=The write access check failed. " + ex.Message, Logger.MakeTotalPercentProperty(mTotalPercent));
             // A failure of the check itself lets the update go on with a warning; only paths found
             // to be denied block it.
             return true;
@@ -311,14 +312,14 @@ public abstract class UpdateWorkerClient : UpdateWorker
         foreach (string deniedPath in deniedPaths)
         {
             this.RecordAccessDenied(deniedPath, null, "PreFlight");
-            this.Logger.WriteDebug(LocalText.Update, "Policy=Elevate; Phase=PreFlight; DeniedPath=" + deniedPath, this.Logger.MakeTotalPercentProperty(mTotalPercent));
+            this.Logger.WriteDebug(LocalText.Update, "Policy=Elevate; Phase=PreFlight; DeniedPath=" + deniedPath, Logger.MakeTotalPercentProperty(mTotalPercent));
         }
 
         this.Logger.WriteError(
             LocalText.Update,
             LocalText.ElevationRequired + Environment.NewLine + LocalText.ElevationRequiredPaths + Environment.NewLine + string.Join(Environment.NewLine, deniedPaths),
-            this.Logger.MakeTotalPercentProperty(mTotalPercent),
-            this.Logger.MakeHelpTopicProperty("elevation-required"));
+            Logger.MakeTotalPercentProperty(mTotalPercent),
+            Logger.MakeHelpTopicProperty("elevation-required"));
         return false;
     }
 

@@ -57,7 +57,7 @@ public class UpdateWorkerClientHttp : UpdateWorkerClient
             UpdateWorker.AddRepoFilesResult addRepoFilesResult = AddRepoFilesAsync(baseUrl, effectivePackage, mChannel, remoteRepoFiles).Result;
             if (addRepoFilesResult == UpdateWorker.AddRepoFilesResult.PackageNotFound)
                 missingPkgs.Add(effectivePackage);
-            else if (addRepoFilesResult != UpdateWorker.AddRepoFilesResult.Success)
+            else if (addRepoFilesResult != UpdateWorker.AddRepoFilesResult.Added)
                 return;
         }
 

@@ -603,11 +603,11 @@ WHERE
 			foreach (var deldetedFile in deldetedFiles)
 			{
 				var found = false;
-				// Rows match on identity columns only. Size, version and date changes are handled
-				// by StoreRepoFileInfo, not by deletion.
+				// Rows match on identity columns only; the SELECT has already limited them to this
+				// RepoUrl. Size, version and date changes are handled by StoreRepoFileInfo, not by
+				// deletion.
 				foreach (var repoFile in repoFiles)
-					if ((deldetedFile.RepoUrl == repoFile.RepoUrl)
-							&& (deldetedFile.Channel == repoFile.Channel)
+					if ((deldetedFile.Channel == repoFile.Channel)
 							&& (deldetedFile.AppId == repoFile.AppId)
 							&& (deldetedFile.OptId == repoFile.OptId)
 							&& (deldetedFile.ZipName == repoFile.ZipName)
