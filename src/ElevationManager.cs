@@ -298,13 +298,13 @@ public static class ElevationManager
         logger.WriteInfo(LocalText.Update, "Policy=Elevate; Process=" + exePath + "; Arguments=" + arguments);
 
         // CP: `Verb` only takes effect with `UseShellExecute=true` - the `runas` verb
-        // triggers the native elevation prompt on Windows.
+        // triggers the native elevation prompt on Windows; other systems know no such verb.
         ProcessStartInfo startInfo = new ProcessStartInfo
         {
             FileName = exePath,
             Arguments = arguments,
             UseShellExecute = true,
-            Verb = "runas",
+            Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty,
             WorkingDirectory = Environment.CurrentDirectory
         };
 
