@@ -71,9 +71,7 @@ public class ServicesAndSitesTests
         Assert.Equal("one", File.ReadAllText(repo.TargetFile("a.txt")));
         AssertOrder(run.Calls, "stop svc1 watch=absent", "start svc1 watch=present");
         Assert.Contains("svc1 RUNNING", run.Output);
-        // Only a warning. On Windows its text is "Windows service (svc2) does not exist"; on Linux
-        // exit code 1060 arrives as 36, so WindowsServicesManager logs its generic sc failure instead.
-        Assert.Matches(@"\[warn \] \[Windows services\] .*svc2", run.Output);
+        Assert.Contains("[warn ] [Windows services] Windows service (svc2) does not exist", run.Output);
         Assert.DoesNotContain("[error]", run.Output);
     }
 
