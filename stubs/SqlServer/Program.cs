@@ -39,8 +39,9 @@ public static class Program
             {
                 new TdsSession(client.GetStream(), store).Run();
             }
-            catch (Exception e) when (e is IOException or EndOfStreamException or InvalidDataException)
+            catch (Exception e)
             {
+                // A broken or unreadable message ends the connection, as a real server would.
                 Console.Error.WriteLine("Connection closed: " + e.Message);
             }
         }

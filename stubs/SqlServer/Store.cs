@@ -95,13 +95,13 @@ public sealed partial class Store : IDisposable
     private const string RepoFileColumns = "RepoUrl, Channel, AppId, OptId, ZipName, ZipSize, FileName, FileType, Version, DateTime, FileSize, UpdateMode, TargetDir";
 
     // Lengths of the varchar and varbinary columns of the CREATE TABLE statements.
-    private static readonly Dictionary<string, int> sMaxLengths = new()
+    private static readonly Dictionary<string, int> mMaxLengths = new()
     {
         ["RepoUrl"] = 512, ["Channel"] = 32, ["ZipName"] = 512, ["FileName"] = 512, ["FileType"] = 32,
         ["Version"] = 32, ["UpdateMode"] = 32, ["TargetDir"] = 32, ["Chunk"] = 4096,
     };
 
-    private static readonly Column[] sListColumns =
+    private static readonly Column[] mListColumns =
     [
         new("Id", ColumnType.Int), new("RepoUrl", ColumnType.NVarChar, 512), new("Channel", ColumnType.NVarChar, 32),
         new("AppId", ColumnType.Int), new("OptId", ColumnType.Int), new("ZipName", ColumnType.NVarChar, 512),
@@ -118,7 +118,6 @@ public sealed partial class Store : IDisposable
     {
         mConnection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
         mConnection.Open();
-        Run("PRAGMA busy_timeout = 10000");
     }
 
     public void Dispose()
@@ -195,7 +194,7 @@ public sealed partial class Store : IDisposable
                 return [new(Run("UPDATE RepoFile SET ZipSize = @ZipSize WHERE Id = @Id"), Update)];
             }
             if (text == Normalize(ListFilesSql))
-                return [Query(sListColumns, $"SELECT Id, {RepoFileColumns} FROM RepoFile WHERE RepoUrl = @RepoUrl AND Channel = @Channel")];
+                return [Query(mListColumns, $"SELECT Id, {RepoFileColumns} FROM RepoFile WHERE RepoUrl = @RepoUrl AND Channel = @Channel")];
             if (text == Normalize(DeleteFileSql))
                 return [new(Run("DELETE FROM RepoFileChunk WHERE RepoFileId = @RepoFileId"), Delete), new(Run("DELETE FROM RepoFile WHERE Id = @RepoFileId"), Delete)];
         }
@@ -203,9 +202,9 @@ public sealed partial class Store : IDisposable
         {
             throw new SqlError(208, $"Invalid object name '{match.Groups[1].Value}'.");
         }
-        catch (SqliteException e)
+        catch (Exception e) when (e is not SqlError)
         {
-            throw new SqlError(50000, "SQLite: " + e.Message);
+            throw new SqlError(50000, e.Message);
         }
         throw new SqlError(50000, "The stand-in does not run this statement: " + (text.Length > 200 ? text[..200] + "..." : text));
     }
@@ -221,7 +220,7 @@ public sealed partial class Store : IDisposable
         if (value == null)
             throw new SqlError(515, $"Cannot insert the value NULL into column '{column}'; column does not allow nulls.");
         int length = value switch { string s => s.Length, byte[] b => b.Length, _ => 0 };
-        if (sMaxLengths.TryGetValue(column, out int maxLength) && length > maxLength)
+        if (mMaxLengths.TryGetValue(column, out int maxLength) && length > maxLength)
             throw new SqlError(2628, $"String or binary data would be truncated in column '{column}'. Truncated value: '{(value is string s ? s[..maxLength] : "")}'.");
         return value;
     }

@@ -33,23 +33,30 @@ public sealed record StatementResult(long Count, ushort Command, Column[]? Colum
 public readonly record struct TdsDateTime(int Days, uint Ticks)
 {
     private const string TextFormat = "yyyy-MM-dd HH:mm:ss.fff";
-    private static readonly DateTime sBase = new(1900, 1, 1);
+    private static readonly DateTime mBase = new(1900, 1, 1);
 
-    public string ToText() => sBase.AddDays(Days).AddMilliseconds((Ticks * 10L + 1) / 3).ToString(TextFormat, CultureInfo.InvariantCulture);
+    public string ToText() => mBase.AddDays(Days).AddMilliseconds((Ticks * 10L + 1) / 3).ToString(TextFormat, CultureInfo.InvariantCulture);
 
     public static TdsDateTime FromText(string text)
     {
         DateTime value = DateTime.ParseExact(text, TextFormat, CultureInfo.InvariantCulture);
         long milliseconds = (long)(value - value.Date).TotalMilliseconds;
-        return new((int)(value.Date - sBase).TotalDays, (uint)((milliseconds * 3 + 5) / 10));
+        return new((int)(value.Date - mBase).TotalDays, (uint)((milliseconds * 3 + 5) / 10));
     }
 }
 
-public sealed class TdsReader(byte[] data, int position)
+public sealed class TdsReader
 {
-    private int mPosition = position;
+    private readonly byte[] mData;
+    private int mPosition;
 
-    public bool AtEnd => mPosition >= data.Length;
+    public TdsReader(byte[] data, int position)
+    {
+        mData = data;
+        mPosition = position;
+    }
+
+    public bool AtEnd => mPosition >= mData.Length;
 
     public byte Byte() => Take(1)[0];
     public ushort UInt16() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
@@ -57,10 +64,10 @@ public sealed class TdsReader(byte[] data, int position)
 
     private ReadOnlySpan<byte> Take(int count)
     {
-        if (count < 0 || mPosition + count > data.Length)
+        if (count < 0 || mPosition + count > mData.Length)
             throw new InvalidDataException("Message ends inside a value.");
         mPosition += count;
-        return data.AsSpan(mPosition - count, count);
+        return mData.AsSpan(mPosition - count, count);
     }
 
     /// <summary>
@@ -136,7 +143,7 @@ public sealed class TdsReader(byte[] data, int position)
 
 public sealed class TokenWriter
 {
-    private static readonly byte[] sCollation = [0x09, 0x04, 0xD0, 0x00, 0x00];
+    private static readonly byte[] mCollation = [0x09, 0x04, 0xD0, 0x00, 0x00];
     private readonly MemoryStream mBuffer = new();
 
     public byte[] ToArray() => mBuffer.ToArray();
@@ -223,7 +230,7 @@ public sealed class TokenWriter
                 case ColumnType.Int: Byte(0x26); Byte(4); break;
                 case ColumnType.BigInt: Byte(0x26); Byte(8); break;
                 case ColumnType.DateTime: Byte(0x6F); Byte(8); break;
-                case ColumnType.NVarChar: Byte(0xE7); UInt16(column.Length * 2); mBuffer.Write(sCollation); break;
+                case ColumnType.NVarChar: Byte(0xE7); UInt16(column.Length * 2); mBuffer.Write(mCollation); break;
             }
             ByteChars(column.Name);
         }

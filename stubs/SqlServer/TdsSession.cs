@@ -32,10 +32,10 @@ public sealed class TdsSession
     {
         while (ReadMessage(out byte type, out byte status, out byte[] message))
         {
-            // RESETCONNECTION / RESETCONNECTIONSKIPTRAN from a pooled connection: an open
-            // transaction is rolled back, as sp_reset_connection does.
+            // RESETCONNECTION (0x08) from a reused pooled connection rolls an open transaction
+            // back; RESETCONNECTIONSKIPTRAN (0x10) keeps it. Both are acknowledged.
             bool reset = (status & 0x18) != 0;
-            if (reset && mTransactionId != 0)
+            if ((status & 0x08) != 0 && mTransactionId != 0)
             {
                 mStore.Rollback();
                 mTransactionId = 0;
@@ -218,7 +218,7 @@ public sealed class TdsSession
     private void CheckDescriptor(long descriptor)
     {
         if (descriptor != 0 && descriptor != mTransactionId)
-            throw new SqlError(3988, "New transaction is not allowed because the request's transaction descriptor is not the session's transaction.");
+            throw new SqlError(50000, "The request's transaction descriptor is not the session's open transaction.");
     }
 
     /// <summary>
