@@ -173,12 +173,13 @@ public sealed partial class Store : IDisposable
                 string[] names = RepoFileColumns.Split(", ");
                 foreach (string name in names.Where(n => n != "ZipSize"))
                     Value(name, name);
+                ushort command = id == 0 ? Insert : Update;
                 long count = id == 0
                     ? Run($"INSERT INTO RepoFile ({RepoFileColumns}) VALUES ({string.Join(", ", names.Select(n => n == "ZipSize" ? "0" : "@" + n))})")
                     : Run($"UPDATE RepoFile SET {string.Join(", ", names.Select(n => n == "ZipSize" ? "ZipSize = 0" : $"{n} = @{n}"))} WHERE Id = @RepoFileId");
                 if (id == 0)
                     id = (long)Scalar("SELECT last_insert_rowid()")!;
-                return [new(count, id == 0 ? Insert : Update), new(1, Select, [new("", ColumnType.Int)], [[id]])];
+                return [new(count, command), new(1, Select, [new("", ColumnType.Int)], [[id]])];
             }
             if (text == Normalize(DeleteChunksSql))
                 return [new(Run("DELETE FROM RepoFileChunk WHERE RepoFileId = @RepoFileId"), Delete)];
