@@ -396,7 +396,7 @@ SELECT @RepoFileId";
 					cmd.Parameters.AddWithValue("Version", repoFile.Version);
 					cmd.Parameters.AddWithValue("DateTime", repoFile.DateTime);
 					cmd.Parameters.AddWithValue("FileSize", repoFile.FileSize);
-					cmd.Parameters.AddWithValue("UpdateMode", repoFile.UpdateMode);
+					cmd.Parameters.AddWithValue("UpdateMode", repoFile.UpdateMode ?? string.Empty);    // a file without updateMode (the default mode) is stored with an empty one: the column is NOT NULL
 					cmd.Parameters.AddWithValue("TargetDir", repoFile.TargetDir);
 					repoFile.Id = Convert.ToInt32(cmd.ExecuteScalar());
 				}

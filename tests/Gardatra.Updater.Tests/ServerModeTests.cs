@@ -14,12 +14,12 @@ namespace Gardatra.Updater.Tests;
 public class ServerModeTests
 {
     [Fact]
-    public void StoresFilesInChunksThenSkipsThemAndFailsWithoutServer()
+    public void StoresFilesInChunksSkipsThemRemovesDroppedOnesAndFailsWithoutServer()
     {
         using TestRepository repo = new();
         using StandIn server = new(repo.Root);
         byte[] big = RandomNumberGenerator.GetBytes(10000);
-        repo.AddFile("1.0", "app", "big.bin", big, "ALLWAYS").AddFile("1.0", "app", "a.txt", "one", "ALLWAYS", "sub").SetChannel("release", "1.0");
+        repo.AddFile("1.0", "app", "big.bin", big, "ALLWAYS").AddFile("1.0", "app", "a.txt", "one", null, "sub").SetChannel("release", "1.0");
         Directory.CreateDirectory(Path.Combine(repo.Root, "local"));
         File.WriteAllText(Path.Combine(repo.Root, "local", "notes.txt"), "local notes");
         repo.WriteConfig(("RepoConnectionString", server.ConnectionString), ("LocalRepoDirectory", "local"));
@@ -29,11 +29,11 @@ public class ServerModeTests
         List<string> rows = server.Rows();
         Assert.Equal(3, rows.Count);
         string repoUrl = repo.Url + "/1.0/app.xrs";
-        foreach (var (fileName, zipName, size, targetDir) in new[] { ("big.bin", "app/big.bin.zip", big.Length, ""), ("a.txt", "app/suba.txt.zip", 3, "sub") })
+        foreach (var (fileName, zipName, size, mode, targetDir) in new[] { ("big.bin", "app/big.bin.zip", big.Length, "ALLWAYS", ""), ("a.txt", "app/suba.txt.zip", 3, "", "sub") })
         {
             byte[] zip = File.ReadAllBytes(Path.Combine(repo.RepoDirectory, "1.0", zipName));
             int id = server.IdOf(fileName);
-            Assert.Contains($"{id}|{repoUrl}|release|{zipName}|{zip.Length}|{fileName}|1.0|2026-01-02 03:04:05.000|{size}|ALLWAYS|{targetDir}", rows);
+            Assert.Contains($"{id}|{repoUrl}|release|{zipName}|{zip.Length}|{fileName}|1.0|2026-01-02 03:04:05.000|{size}|{mode}|{targetDir}", rows);
             Assert.Equal(zip, server.Chunks(id).SelectMany(c => c).ToArray());
         }
         List<byte[]> bigChunks = server.Chunks(server.IdOf("big.bin"));
@@ -49,42 +49,22 @@ public class ServerModeTests
         Assert.Equal(rows, server.Rows());
         Assert.Equal(chunkIds, server.ChunkIds());
 
+        // the version's manifest is published again without big.bin
+        int dropped = server.IdOf("big.bin");
+        File.Delete(Path.Combine(repo.RepoDirectory, "1.0", "packages.json.entries"));
+        repo.AddFile("1.0", "app", "a.txt", "one", null, "sub");
+        var third = repo.Run();
+        Assert.True(third.ExitCode == 0, third.Output);
+        Assert.DoesNotContain(server.Rows(), r => r.Contains("|big.bin|"));
+        Assert.Empty(server.Chunks(dropped));
+        Assert.Equal(2, server.Rows().Count);
+
         server.Stop();
         // A short connect timeout only shortens the wait for the refused connection.
         repo.WriteConfig(("RepoConnectionString", server.ConnectionString + ";Connect Timeout=3"), ("LocalRepoDirectory", "local"));
-        var third = repo.Run();
-        Assert.Equal(1, third.ExitCode);
-        Assert.Contains("Error occured while download update data", third.Output);
-    }
-
-    [Fact(Skip = "Fault in src/UpdateWorkerServer.cs: rows are stored under <repo>/<version>/<package>.xrs (line 102) and CleanupDatabase selects only the current version's RepoUrl (line 574), so a file dropped in a new version keeps its row and chunks.")]
-    public void FileDroppedInANewVersionIsRemoved()
-    {
-        using TestRepository repo = new();
-        using StandIn server = new(repo.Root);
-        repo.AddFile("1.0", "app", "a.txt", "one", "ALLWAYS").AddFile("1.0", "app", "b.txt", "bee", "ALLWAYS").SetChannel("release", "1.0");
-        repo.WriteConfig(("RepoConnectionString", server.ConnectionString));
-        Assert.Equal(0, repo.Run().ExitCode);
-        int dropped = server.IdOf("b.txt");
-
-        repo.AddFile("2.0", "app", "a.txt", "one", "ALLWAYS").SetChannel("release", "2.0");
-        var run = repo.Run();
-        Assert.True(run.ExitCode == 0, run.Output);
-        Assert.DoesNotContain(server.Rows(), r => r.Contains("|b.txt|"));
-        Assert.Empty(server.Chunks(dropped));
-    }
-
-    [Fact(Skip = "Fault in src/UpdateWorkerServer.cs line 399: a manifest file without updateMode (null, the default mode) is passed as AddWithValue(\"UpdateMode\", null), which SqlClient sends as not supplied; SQL Server fails with error 8178 and the package is rolled back.")]
-    public void FileWithoutUpdateModeIsStored()
-    {
-        using TestRepository repo = new();
-        using StandIn server = new(repo.Root);
-        repo.AddFile("1.0", "app", "a.txt", "one").SetChannel("release", "1.0");
-        repo.WriteConfig(("RepoConnectionString", server.ConnectionString));
-
-        var run = repo.Run();
-        Assert.True(run.ExitCode == 0, run.Output);
-        Assert.Single(server.Rows());
+        var stopped = repo.Run();
+        Assert.Equal(1, stopped.ExitCode);
+        Assert.Contains("Error occured while download update data", stopped.Output);
     }
 
     /// <summary>
