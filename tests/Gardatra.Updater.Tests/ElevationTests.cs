@@ -26,7 +26,8 @@ public class ElevationTests
             {
                 File.SetUnixFileMode(repo.Root, (UnixFileMode)0b111_101_101);
                 File.SetUnixFileMode(temp, (UnixFileMode)0b111_111_111);
-                run = TestRepository.RunProgram("runuser", repo.Root, new[] { "-u", User, "--", program }.Concat(arguments));
+                // a copy in the test's folder, which the user can reach wherever the build lies
+                run = TestRepository.RunProgram("runuser", repo.Root, new[] { "-u", User, "--", repo.CopyProgram() }.Concat(arguments));
             }
             finally
             {

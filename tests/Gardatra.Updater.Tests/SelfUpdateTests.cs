@@ -12,13 +12,11 @@ public class SelfUpdateTests
         repo.AddFile("9.0", "Gardatra.Updater.Console", "Gardatra.Updater.Console.readme", "new updater file").SetChannel("updater", "9.0");
 
         // a copy of the built program, so that the self-update replaces the copy's files
-        string installation = Path.Combine(repo.Root, "updater");
-        Directory.CreateDirectory(installation);
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-            File.Copy(file, Path.Combine(installation, Path.GetFileName(file)));
+        string program = repo.CopyProgram();
+        string installation = Path.GetDirectoryName(program)!;
         repo.WriteConfig(("SelfUpdateRepoUrl", repo.Url + "/channel-updater.txt"));
 
-        var run = TestRepository.RunProgram(Path.Combine(installation, "Gardatra.Updater.Console"), repo.Root, new[] { "--config=" + Path.Combine(repo.Root, "updater.config") });
+        var run = TestRepository.RunProgram(program, repo.Root, new[] { "--config=" + Path.Combine(repo.Root, "updater.config") });
 
         Assert.True(run.ExitCode == 0, run.Output);
         Assert.Contains("Restarting with the new version", run.Output);

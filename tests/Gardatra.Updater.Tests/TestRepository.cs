@@ -157,6 +157,18 @@ public sealed class TestRepository : IDisposable
         return (process.ExitCode, output + error.Result);
     }
 
+    /// <summary>
+    /// Copies the built program into Root/updater and returns the copy's executable.
+    /// </summary>
+    public string CopyProgram()
+    {
+        string installation = Path.Combine(Root, "updater");
+        Directory.CreateDirectory(installation);
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(installation, Path.GetFileName(file)));
+        return Path.Combine(installation, "Gardatra.Updater.Console");
+    }
+
     public string TargetFile(string relativePath) => Path.Combine(TargetDirectory, relativePath);
 
     public void Dispose()
