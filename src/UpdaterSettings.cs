@@ -37,7 +37,8 @@ public class UpdaterSettings : ConfigManager
                 errors.Add(result.ExceptionMessage == null ? result.ErrorMessage : result.ErrorMessage + " " + result.ExceptionMessage);
         }
 
-        if (ThreadsCount < 1 || ThreadsCount > 32)
+        int threadsCount = ThreadsCount;
+        if (threadsCount < 1 || threadsCount > 32)
             errors.Add(LocalText.ConfigErrorThreadsCount);
 
         if (Packages == null || Packages.Count == 0)

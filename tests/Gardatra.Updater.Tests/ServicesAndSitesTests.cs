@@ -24,10 +24,11 @@ public class ServicesAndSitesTests
     {
         string work = Path.Combine(repo.Root, "work");
         Directory.CreateDirectory(work);
+        string stubs = FindStubs();
         if (withStandIns)
-            foreach (string file in Directory.GetFiles(Path.Combine(FindStubs(), "System32"), "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(Path.Combine(stubs, "System32"), "*", SearchOption.AllDirectories))
             {
-                string copy = Path.Combine(work, Path.GetRelativePath(FindStubs(), file));
+                string copy = Path.Combine(work, Path.GetRelativePath(stubs, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
                 File.Copy(file, copy, true);
             }
