@@ -427,6 +427,12 @@ public class ConfigManager
         if (Directory.Exists(path))
             return new ValidationResult(true);
 
+        // CreateDirectory makes the missing ancestors too; they are listed deepest first, so they
+        // can all be removed after the check.
+        List<string> missingDirectories = new List<string>();
+        for (string directory = path; directory != null && !Directory.Exists(directory); directory = Path.GetDirectoryName(directory))
+            missingDirectories.Add(directory);
+
         try
         {
             Directory.CreateDirectory(path);
@@ -438,11 +444,12 @@ public class ConfigManager
 
         try
         {
-            Directory.Delete(path);
+            foreach (string directory in missingDirectories)
+                Directory.Delete(directory);
         }
         catch
         {
-            // ignore, the directory was created for the access check only
+            // ignore, the directories were created for the access check only
         }
 
         return new ValidationResult(true);

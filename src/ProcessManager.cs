@@ -19,6 +19,7 @@ public class ProcessManager
     private const int ErrorMoreData = 234;
     private const int SessionKeyLength = 32;
     private const uint ForceShutdown = 0x00000001;
+    private const int KillExitWaitMilliseconds = 5000;
 
     [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
     private static extern int RmStartSession(out uint sessionHandle, int sessionFlags, StringBuilder sessionKey);
@@ -370,9 +371,10 @@ public class ProcessManager
             try
             {
                 using var targetProcess = Process.GetProcessById(process.Id);
-                // Kill ends the process at once without letting it close, and returns without
-                // waiting for it to exit.
+                // Kill ends the process at once without letting it close, but returns before it
+                // has exited, so the exit is waited for (bounded) before the query below.
                 targetProcess.Kill();
+                targetProcess.WaitForExit(KillExitWaitMilliseconds);
             }
             catch
             {
@@ -385,7 +387,7 @@ public class ProcessManager
         IReadOnlyList<ProcessSnapshot> processesAfterWait;
         try
         {
-            // Because Kill does not wait, a process still exiting can show up again in this query.
+            // A process that did not exit within the wait shows up again in this query.
             // If the query throws, the stored list still holds the pre-kill processes, and the
             // error is returned with true.
             QueryUsingProcessEnumeration();

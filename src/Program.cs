@@ -95,7 +95,7 @@ public static class Program
         worker.RequestElevation = ElevationPolicy.CreateAlwaysElevate(logger);
         worker.SelfUpdateInSameConsole = true;
 
-        LogEntry? summary = worker.Run(!string.IsNullOrEmpty(UpdaterSettings.SelfUpdateRepoUrl), replaceParentId.HasValue, cleanupParentId.HasValue,
+        LogEntry? summary = worker.Run(!string.IsNullOrWhiteSpace(UpdaterSettings.SelfUpdateRepoUrl), replaceParentId.HasValue, cleanupParentId.HasValue,
             replaceParentId ?? cleanupParentId, autoStart);
 
         int exitCode;

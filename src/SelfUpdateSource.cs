@@ -48,9 +48,8 @@ public sealed class SelfUpdateSource
     /// </remarks>
     public static SelfUpdateSource Parse(string? selfUpdateRepoUrl)
     {
-        // Only null gives a null RepoUrl. An empty or blank setting yields an empty RepoUrl with
-        // the default channel.
-        if (selfUpdateRepoUrl == null)
+        // A missing, empty or blank setting gives a null RepoUrl with the default channel.
+        if (string.IsNullOrWhiteSpace(selfUpdateRepoUrl))
             return new SelfUpdateSource(null, DefaultChannel);
 
         // Trailing slashes are removed first, so "a/b/channel-beta.txt/" still gives channel

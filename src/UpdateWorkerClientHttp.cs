@@ -137,7 +137,9 @@ public class UpdateWorkerClientHttp : UpdateWorkerClient
             if (!await ProcessRepoFileAsync(repoFile, totalFilesCount))
                 return false;
 
-            mTotalPercent += totalPercentDelta;
+            // The workers share the field, so the increment is made under the queue's lock.
+            lock (repoFilesQueue)
+                mTotalPercent += totalPercentDelta;
             this.Logger.WriteInfo(null, null, Logger.MakeTotalPercentProperty(mTotalPercent));
         }
         while (!StopSignal);

@@ -77,10 +77,6 @@ public class UpdateWorkerServer : UpdateWorker
 
 			#endregion
 
-			// This list collects files across all channels and packages, so each
-			// ProcessRepoFilesAsync call and its cleanup see every file gathered so far, not only
-			// the current package's.
-			var repoFiles = new List<RepoFile>();
 			foreach (var channel in mChannels)
 			{
 				#region Download channel info
@@ -100,6 +96,9 @@ public class UpdateWorkerServer : UpdateWorker
 						// Blank lines and lines starting with # in the package list are ignored.
 						if (string.IsNullOrWhiteSpace(package) || package.Trim().StartsWith("#")) continue;
 						var mainRepoUrl = repoUrl + "/" + package + ".xrs";
+						// Each package gets its own list, so ProcessRepoFilesAsync and its cleanup see
+						// only this package's files and the local ones, added once.
+						var repoFiles = new List<RepoFile>();
 						if (!StopSignal & result)
 						{
 							// Blocks on the async call, because OnRun is synchronous.
@@ -231,7 +230,7 @@ public class UpdateWorkerServer : UpdateWorker
 			var ext = Path.GetExtension(repoFile.FileName);
 			if (ext.Length > 0 && ext[0] == '.')
 				ext = ext.Substring(1);
-			var name = repoFile.FileName.Substring(0, repoFile.FileName.Length - ext.Length - 1);
+			var name = repoFile.FileName.Substring(0, repoFile.FileName.Length - Path.GetExtension(repoFile.FileName).Length);
 			var rawDir = repoFile.TargetDir.Replace('\\', '_');
 			if (rawDir.Length > 0)
 				rawDir = "_" + rawDir;
@@ -277,8 +276,13 @@ public class UpdateWorkerServer : UpdateWorker
 		}
 
 		#region Cleanup
-		// Cleanup runs in the same transaction, so deletions commit together with the new rows.
-		CleanupDatabase(connection, transaction, repoUrl, channel, repoFiles);
+		// Cleanup runs in the same transaction, so deletions commit together with the new rows;
+		// a failed cleanup rolls the package back.
+		if (!CleanupDatabase(connection, transaction, repoUrl, channel, repoFiles))
+		{
+			transaction.Rollback();
+			return false;
+		}
 		#endregion
 
 		#region Commit

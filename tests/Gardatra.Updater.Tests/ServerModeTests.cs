@@ -67,6 +67,25 @@ public class ServerModeTests
         Assert.Contains("Error occured while download update data", stopped.Output);
     }
 
+    [Fact]
+    public void EachPackageStoresOnlyItsOwnFilesBesideTheLocalOnesEvenWithoutAnExtension()
+    {
+        using TestRepository repo = new();
+        using StandIn server = new(repo.Root);
+        repo.AddFile("1.0", "app", "a.txt", "one").AddFile("1.0", "lib", "c.txt", "three").SetChannel("release", "1.0");
+        Directory.CreateDirectory(Path.Combine(repo.Root, "local"));
+        File.WriteAllText(Path.Combine(repo.Root, "local", "README"), "no extension");
+        repo.WriteConfig(("Packages", "[\"app\",\"lib\"]"), ("RepoConnectionString", server.ConnectionString), ("LocalRepoDirectory", "local"));
+
+        var run = repo.Run();
+        Assert.True(run.ExitCode == 0, run.Output);
+        List<string[]> rows = server.Rows().Select(r => r.Split('|')).ToList();
+        Assert.Equal(new[] { "app.xrs|a.txt", "app.xrs|README", "lib.xrs|c.txt", "lib.xrs|README" },
+            rows.Select(f => f[1][(repo.Url.Length + 5)..] + "|" + f[5]));
+        using ZipArchive archive = new(new MemoryStream(server.Chunks(int.Parse(rows[3][0])).SelectMany(c => c).ToArray()));
+        Assert.Equal("no extension", new StreamReader(archive.GetEntry("README")!.Open()).ReadToEnd());
+    }
+
     /// <summary>
     /// The stand-in process on a free port, with its SQLite file in the test's folder.
     /// </summary>
