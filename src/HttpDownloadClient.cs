@@ -185,7 +185,7 @@ namespace Gardatra.Updater.Common
 
             // 408, 429 and every 5xx are retried. For example, 503 is retried and 404 is not.
             return statusCode == HttpStatusCode.RequestTimeout ||
-                (int)HttpStatusCode.TooManyRequests == code ||
+                statusCode == HttpStatusCode.TooManyRequests ||
                 code >= 500;
         }
 

@@ -357,9 +357,7 @@ namespace Gardatra.Updater.Common
 				// the check itself failed.
 				if (selfUpdateOnly)
 				{
-					DateTime endTime1 = DateTime.Now;
-
-					logEntry.Timestamp = endTime1;
+					logEntry.Timestamp = DateTime.Now;
 					logEntry.Properties["TotalPercent"] = "100";
 					logEntry.Caption = LocalText.CaptionSelfUpdate;
 
@@ -591,8 +589,7 @@ namespace Gardatra.Updater.Common
 				// "stable" whose file contains "2.1.0" plus a newline gives "<repo>/2.1.0". The
 				// constructor strips a trailing slash from the repo URL, so exactly one slash
 				// joins them.
-				string downloadUrl = mRepoUrl + "/" + text;
-				return downloadUrl;
+				return mRepoUrl + "/" + text;
 			}
 			catch (Exception ex)
 			{

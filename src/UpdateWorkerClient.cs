@@ -706,7 +706,7 @@ public abstract class UpdateWorkerClient : UpdateWorker
                 processTelemetry.Start();
                 // The redirected output is read to the end before waiting, since a full pipe can
                 // otherwise block the child and leave WaitForExit hanging.
-                string _ = processTelemetry.StandardOutput.ReadToEnd();
+                _ = processTelemetry.StandardOutput.ReadToEnd();
                 processTelemetry.WaitForExit();
             }
         }

@@ -123,7 +123,7 @@ public class UpdateWorkerClientHttp : UpdateWorkerClient
         }
         catch (Exception ex)
         {
-            this.Logger.WriteError(string.Format(LocalText.UnhandledErrorDetail, (object) ex.Message), ex.ToString(), Logger.MakeTotalPercentProperty(mTotalPercent));
+            this.Logger.WriteError(string.Format(LocalText.UnhandledErrorDetail, ex.Message), ex.ToString(), Logger.MakeTotalPercentProperty(mTotalPercent));
         }
     }
 
@@ -159,14 +159,14 @@ public class UpdateWorkerClientHttp : UpdateWorkerClient
 
     private async Task<bool> ProcessRepoFileInScopeAsync(RepoFile repoFile)
     {
-        if (!PreProcessRepoFile(new int?((int)mTotalPercent), repoFile, out string caption, out UpdateWorker.TestRepoFileResult testResult, out string fileDirectory, out string filePath, out string zipFilePath, out bool testPassed))
+        if (!PreProcessRepoFile((int)mTotalPercent, repoFile, out string caption, out UpdateWorker.TestRepoFileResult testResult, out string fileDirectory, out string filePath, out string zipFilePath, out bool testPassed))
             return false;
         // The local file already passed the comparison, so no download is needed.
         if (testPassed)
             return true;
-        if (!await DownloadRepoFileAsync(new int?((int)mTotalPercent), caption, repoFile, zipFilePath))
+        if (!await DownloadRepoFileAsync((int)mTotalPercent, caption, repoFile, zipFilePath))
             return false;
-        if (!PostProcessRepoFile(new int?((int)mTotalPercent), caption, testResult, filePath, fileDirectory, zipFilePath))
+        if (!PostProcessRepoFile((int)mTotalPercent, caption, testResult, filePath, fileDirectory, zipFilePath))
             return false;
         return true;
     }
