@@ -220,7 +220,7 @@ public class RepoFile
         // Indexes 9 to 72 are the 64 hash characters. Lowercasing matches the "x2" output in
         // IsContentOf. Example: "0a1b2c3d-" plus 64 hex digits plus ".zip" gives those 64 digits
         // in lowercase.
-        return fileName[9..73].ToLowerInvariant();
+        return fileName[9..checksumLength].ToLowerInvariant();
     }
 }
 

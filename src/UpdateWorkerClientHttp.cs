@@ -101,7 +101,7 @@ public class UpdateWorkerClientHttp : UpdateWorkerClient
         Task<bool>[] taskArray = new Task<bool>[mThreadsCount];
         // With an archive directory, the product update fills 80% of the progress bar, so 200
         // files add 0.4 each. Without one, they fill 100%.
-        float productUpdateProgressPercent = ArchiveDirectory != null ? 80 : 100;
+        float productUpdateProgressPercent = ArchiveDirectory != null ? ProductUpdateProgressPercent : 100;
         try
         {
             // All workers drain one shared queue, so each file is processed once, and a worker
