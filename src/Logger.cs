@@ -376,7 +376,7 @@ public class Logger
 	/// </summary>
 	void WriteEntryToFile(LogEntry entry, string filePath)
 	{
-		var didTry = false;
+		var retry = false;
 		var tries = 0;
 
 		do
@@ -385,17 +385,17 @@ public class Logger
 			{
 				File.AppendAllText(filePath,
 					$"[{entry.Timestamp:yyyy-MM-dd HH:mm:ss.fff}] [{FormatLevel(entry.Level)}] [{entry.Caption}] {entry.Message}\n");
-				didTry = false;
+				retry = false;
 			}
 			catch
 			{
-				didTry = true;
+				retry = true;
 				tries += 1;
 				if (tries > 5) break;
 				Thread.Sleep(100);
 			}
 		}
-		while (didTry);
+		while (retry);
 	}
 
 	/// <summary>

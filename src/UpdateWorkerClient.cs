@@ -57,7 +57,7 @@ public abstract class UpdateWorkerClient : UpdateWorker
 
     #endregion
 
-    #region Contructor
+    #region Constructor
 
     public UpdateWorkerClient(
         Logger logger, string toExecute, bool forcedUpdate, int archivesCount, int threadsCount, string channel,

@@ -238,7 +238,7 @@ public class UpdateWorkerServer : UpdateWorker
 			// downloaded and their zip is expected at this path in TempDirectory.
 			var zipFileName = $"{name}_{ext}{rawDir}.zip";
 			var zipFilePath = Path.Combine(TempDirectory, zipFileName);
-			#region Donwload
+			#region Download
 
 			totalPercent += totalPercentDelta;
 			var caption = $"{i + 1}/{repoFiles.Count} {repoFile.FileName}";
@@ -264,7 +264,7 @@ public class UpdateWorkerServer : UpdateWorker
 
 			#endregion
 
-			#region Store repo file chuinks
+			#region Store repo file chunks
 
 			if (!StoreRepoFileChunks((int)totalPercent, caption, connection, transaction, repoUrl, repoFile, zipFilePath))
 			{
@@ -549,7 +549,7 @@ END
 	{
 		Logger.WriteInfo(null, LocalText.DatabaseCleanup);
 
-		var deldetedFiles = new List<RepoFile>();
+		var storedFiles = new List<RepoFile>();
 		try
 		{
 			using (var cmd = new SqlCommand())
@@ -582,42 +582,42 @@ WHERE
 				using (var reader = cmd.ExecuteReader())
 					while (reader.Read())
 					{
-						var deldetedFile = new RepoFile();
-						deldetedFile.Id = reader.GetInt32(reader.GetOrdinal("Id"));
-						deldetedFile.RepoUrl = new Uri(reader.GetString(reader.GetOrdinal("RepoUrl")));
-						deldetedFile.Channel = reader.GetString(reader.GetOrdinal("Channel"));
-						deldetedFile.AppId = reader.GetInt32(reader.GetOrdinal("AppId"));
-						deldetedFile.OptId = reader.GetInt32(reader.GetOrdinal("OptId"));
-						deldetedFile.ZipName = reader.GetString(reader.GetOrdinal("ZipName"));
-						deldetedFile.ZipSize = reader.GetInt64(reader.GetOrdinal("ZipSize"));
-						deldetedFile.FileName = reader.GetString(reader.GetOrdinal("FileName"));
-						deldetedFile.FileType = reader.GetString(reader.GetOrdinal("FileType"));
-						deldetedFile.Version = reader.GetString(reader.GetOrdinal("Version"));
-						deldetedFile.DateTime = reader.GetDateTime(reader.GetOrdinal("DateTime"));
-						deldetedFile.FileSize = reader.GetInt64(reader.GetOrdinal("FileSize"));
-						deldetedFile.UpdateMode = reader.GetString(reader.GetOrdinal("UpdateMode"));
-						deldetedFile.TargetDir = reader.GetString(reader.GetOrdinal("TargetDir"));
-						deldetedFiles.Add(deldetedFile);
+						var storedFile = new RepoFile();
+						storedFile.Id = reader.GetInt32(reader.GetOrdinal("Id"));
+						storedFile.RepoUrl = new Uri(reader.GetString(reader.GetOrdinal("RepoUrl")));
+						storedFile.Channel = reader.GetString(reader.GetOrdinal("Channel"));
+						storedFile.AppId = reader.GetInt32(reader.GetOrdinal("AppId"));
+						storedFile.OptId = reader.GetInt32(reader.GetOrdinal("OptId"));
+						storedFile.ZipName = reader.GetString(reader.GetOrdinal("ZipName"));
+						storedFile.ZipSize = reader.GetInt64(reader.GetOrdinal("ZipSize"));
+						storedFile.FileName = reader.GetString(reader.GetOrdinal("FileName"));
+						storedFile.FileType = reader.GetString(reader.GetOrdinal("FileType"));
+						storedFile.Version = reader.GetString(reader.GetOrdinal("Version"));
+						storedFile.DateTime = reader.GetDateTime(reader.GetOrdinal("DateTime"));
+						storedFile.FileSize = reader.GetInt64(reader.GetOrdinal("FileSize"));
+						storedFile.UpdateMode = reader.GetString(reader.GetOrdinal("UpdateMode"));
+						storedFile.TargetDir = reader.GetString(reader.GetOrdinal("TargetDir"));
+						storedFiles.Add(storedFile);
 					}
 			}
 
 			//
 			// Find deleted in database
 			//
-			foreach (var deldetedFile in deldetedFiles)
+			foreach (var storedFile in storedFiles)
 			{
 				var found = false;
 				// Rows match on identity columns only; the SELECT has already limited them to this
 				// RepoUrl. Size, version and date changes are handled by StoreRepoFileInfo, not by
 				// deletion.
 				foreach (var repoFile in repoFiles)
-					if ((deldetedFile.Channel == repoFile.Channel)
-							&& (deldetedFile.AppId == repoFile.AppId)
-							&& (deldetedFile.OptId == repoFile.OptId)
-							&& (deldetedFile.ZipName == repoFile.ZipName)
-							&& (deldetedFile.FileName == repoFile.FileName)
-							&& (deldetedFile.FileType == repoFile.FileType)
-							&& (deldetedFile.TargetDir == repoFile.TargetDir))
+					if ((storedFile.Channel == repoFile.Channel)
+							&& (storedFile.AppId == repoFile.AppId)
+							&& (storedFile.OptId == repoFile.OptId)
+							&& (storedFile.ZipName == repoFile.ZipName)
+							&& (storedFile.FileName == repoFile.FileName)
+							&& (storedFile.FileType == repoFile.FileType)
+							&& (storedFile.TargetDir == repoFile.TargetDir))
 					{
 						found = true;
 						break;
@@ -632,7 +632,7 @@ WHERE
 						// Chunks are deleted before their parent row.
 						cmd.CommandText = "DELETE RepoFileChunk WHERE (RepoFileId = @RepoFileId);\r\n"
 							+ "DELETE RepoFile WHERE (Id = @RepoFileId)";
-						cmd.Parameters.AddWithValue("@RepoFileId", deldetedFile.Id);
+						cmd.Parameters.AddWithValue("@RepoFileId", storedFile.Id);
 						cmd.ExecuteNonQuery();
 					}
 				}

@@ -49,35 +49,35 @@ namespace Gardatra.Updater.Common
             var parts = new List<string>();
 
             string channel = (buildChannel ?? string.Empty).Trim();
-            string major = (informationalVersion ?? string.Empty).Trim();
+            string version = (informationalVersion ?? string.Empty).Trim();
             string timestampSource = string.Empty;
 
             // Build metadata is split off before the prerelease check so a '-' inside it cannot
             // cut the version.
-            int metadataIndex = major.IndexOf('+');
+            int metadataIndex = version.IndexOf('+');
             if (metadataIndex >= 0)
             {
-                timestampSource = major[(metadataIndex + 1)..];
-                major = major[..metadataIndex];
+                timestampSource = version[(metadataIndex + 1)..];
+                version = version[..metadataIndex];
             }
 
             // The prerelease suffix is dropped and the channel stands in for it: "2.4.1-rc.1" with
             // channel "beta" gives "2.4.1 beta".
-            int prereleaseIndex = major.IndexOf('-');
+            int prereleaseIndex = version.IndexOf('-');
             if (prereleaseIndex >= 0)
             {
-                major = major[..prereleaseIndex];
+                version = version[..prereleaseIndex];
             }
 
             // An empty or "release" channel, in any case, adds nothing to the label.
             if (channel.Length > 0 && !string.Equals(channel, ReleaseChannel, StringComparison.OrdinalIgnoreCase))
             {
-                major = major.Length > 0 ? $"{major} {channel}" : channel;
+                version = version.Length > 0 ? $"{version} {channel}" : channel;
             }
 
-            if (major.Length > 0)
+            if (version.Length > 0)
             {
-                parts.Add(major);
+                parts.Add(version);
             }
 
             // The build stamp is the last segment of the build metadata; it is shown as a date,
